@@ -10,7 +10,7 @@ namespace AppStart
 {
     internal static class Program
     {
-        public static string upPath = "http://update.vendor.example/ydzs/";
+        public static string upPath = System.Configuration.ConfigurationManager.AppSettings["upPath"] ?? "http://update.vendor.example/ydzs/";
 
         [STAThread]
         private static void Main()
