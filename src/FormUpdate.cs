@@ -76,7 +76,7 @@ namespace AppStart
                 serverVer = this.DocServer.DocumentElement["MSI"].Attributes["ver"].Value;
                 localMsi = this.DocLocal.DocumentElement["MSI"].InnerText;
                 serverMsi = this.DocServer.DocumentElement["MSI"].InnerText;
-                if (serverMsi != "" && localVer.CompareTo(serverVer) == -1)
+                if (serverMsi != "" && new Version(localVer).CompareTo(new Version(serverVer)) == -1)
                 {
                     setupDir = Environment.GetFolderPath(Environment.SpecialFolder.Templates) + @"\";
                     setupPath = setupDir + "mkt_setup" + DateTime.Today.ToString("yyyyMMdd") + ".msi";
@@ -163,9 +163,9 @@ namespace AppStart
         {
             Uri uri;
             HttpWebRequest request;
-            HttpWebResponse response;
-            Stream stream;
-            FileStream fileStream;
+            HttpWebResponse response = null;
+            Stream stream = null;
+            FileStream fileStream = null;
             byte[] buffer;
             long length;
             int nReadSize;
@@ -184,7 +184,7 @@ namespace AppStart
                 length = response.ContentLength;
                 base.Invoke(new System.Windows.Forms.MethodInvoker(() =>
                 {
-                    this.pBar.Maximum = System.Convert.ToInt32(length);
+                    this.pBar.Maximum = System.Convert.ToInt32(Math.Max(length, 0));
                     this.pBar.Value = 0;
                 }));
                 buffer = new byte[1048576];
@@ -216,6 +216,9 @@ namespace AppStart
             }
             catch (Exception exception1)
             {
+                fileStream?.Close();
+                stream?.Close();
+                response?.Close();
                 this.ERR("升级文件下载失败：\n" + exception1.Message);
                 Process.Start("http://yz.vendor.example/ksreg_server/uplogs.php?softcode=1000001");
                 result = false;

@@ -45,6 +45,7 @@ namespace AppStart
                         form.DocLocal = docLocal;
                         form.DocServer = docServer;
                         Application.Run(form);
+                        GC.KeepAlive(mutex);
                         return;
                     }
                 }

@@ -203,6 +203,10 @@ public class UpdateTests : IDisposable
         Run(() => Application.Run(Form(Local.Replace("1.0", "1.1"), server)));
         Assert.Equal(new[] { "new.dll" }, Requests);
         Assert.True(Appears("ydzs.log"));
+
+        Requests.Clear();   // vers compare as numbers: 1.9 is older than 1.10
+        Run(() => Application.Run(Form(Local.Replace("1.0", "1.9"), server.Replace("1.1", "1.10"))), DialogResult.No);
+        Assert.Equal(new[] { "setup.msi" }, Requests);
     }
 
     [Fact]
