@@ -19,7 +19,7 @@ namespace AppStart
 
         private System.Windows.Forms.LinkLabel linkLabel1;
 
-        private Thread mainThread;
+        private Thread updateThread;
 
         private System.ComponentModel.IContainer components = null;
 
@@ -228,9 +228,9 @@ namespace AppStart
 
         private void FormUpdate_Load_1(object sender, EventArgs e)
         {
-            this.mainThread = new Thread(RunUpdate);
-            this.mainThread.IsBackground = true;
-            this.mainThread.Start();
+            this.updateThread = new Thread(RunUpdate);
+            this.updateThread.IsBackground = true;
+            this.updateThread.Start();
         }
 
         private void btnCancel_Click_1(object sender, EventArgs e)

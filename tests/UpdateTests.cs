@@ -230,7 +230,7 @@ public class UpdateTests : IDisposable
             lock (Requests) if (Requests.Count == 1) f.Invoke(new MethodInvoker(((Button)f.Controls["btnCancel"]).PerformClick));
         });
         Release.Set();   // the waiting download now fails: answer its box until the update's thread ends
-        Run(((Thread)typeof(FormUpdate).GetField("mainThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Join);
+        Run(((Thread)typeof(FormUpdate).GetField("updateThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Join);
         Assert.False(File.Exists(At("update.xml")));
     }
 
