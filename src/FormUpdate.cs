@@ -159,7 +159,7 @@ namespace AppStart
             MessageBox.Show(msg, "提示", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
 
-        private bool DownFile(string url, string LocalPath)
+        private bool DownFile(string url, string localPath)
         {
             Uri uri;
             HttpWebRequest request;
@@ -180,7 +180,7 @@ namespace AppStart
                 request.Proxy = null;
                 response = (HttpWebResponse)request.GetResponse();
                 stream = response.GetResponseStream();
-                fileStream = new FileStream(LocalPath, FileMode.Create, FileAccess.Write);
+                fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write);
                 length = response.ContentLength;
                 base.Invoke(new System.Windows.Forms.MethodInvoker(() =>
                 {
@@ -214,31 +214,31 @@ namespace AppStart
                 response.Close();
                 result = true;
             }
-            catch (Exception exception1)
+            catch (Exception exception)
             {
                 fileStream?.Close();
                 stream?.Close();
                 response?.Close();
-                this.ERR("升级文件下载失败：\n" + exception1.Message);
+                this.ERR("升级文件下载失败：\n" + exception.Message);
                 Process.Start("http://yz.vendor.example/ksreg_server/uplogs.php?softcode=1000001");
                 result = false;
             }
             return result;
         }
 
-        private void FormUpdate_Load_1(object sender, EventArgs e)
+        private void FormUpdate_Load(object sender, EventArgs e)
         {
             this.updateThread = new Thread(RunUpdate);
             this.updateThread.IsBackground = true;
             this.updateThread.Start();
         }
 
-        private void btnCancel_Click_1(object sender, EventArgs e)
+        private void btnCancel_Click(object sender, EventArgs e)
         {
             Application.ExitThread();
         }
 
-        private void linkLabel1_LinkClicked_1(object sender, LinkLabelLinkClickedEventArgs e)
+        private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             Process.Start("http://yz.vendor.example/ksreg_server/uplogs.php?softcode=1000001");
         }
@@ -275,7 +275,7 @@ namespace AppStart
             this.btnCancel.TabIndex = 2;
             this.btnCancel.Text = "取消";
             this.btnCancel.UseVisualStyleBackColor = true;
-            this.btnCancel.Click += new System.EventHandler(this.btnCancel_Click_1);
+            this.btnCancel.Click += new System.EventHandler(this.btnCancel_Click);
             this.linkLabel1.AutoSize = true;
             this.linkLabel1.Location = new System.Drawing.Point(20, 0x57);
             this.linkLabel1.Name = "linkLabel1";
@@ -283,7 +283,7 @@ namespace AppStart
             this.linkLabel1.TabIndex = 3;
             this.linkLabel1.TabStop = true;
             this.linkLabel1.Text = "下载缓慢？到这里来下载完整版！";
-            this.linkLabel1.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel1_LinkClicked_1);
+            this.linkLabel1.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel1_LinkClicked);
             base.AutoScaleDimensions = new System.Drawing.SizeF(6f, 12f);
             base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             base.ClientSize = new System.Drawing.Size(0x2b7, 0x77);
@@ -295,7 +295,7 @@ namespace AppStart
             base.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             base.Name = "FormUpdate";
             base.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            base.Load += new System.EventHandler(this.FormUpdate_Load_1);
+            base.Load += new System.EventHandler(this.FormUpdate_Load);
             base.ResumeLayout(false);
             base.PerformLayout();
         }
