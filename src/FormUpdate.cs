@@ -245,7 +245,7 @@ namespace AppStart
 
         protected override void Dispose(bool disposing)
         {
-            if ((disposing && (this.components != null)))
+            if (disposing && (this.components != null))
             {
                 this.components.Dispose();
             }
@@ -266,27 +266,27 @@ namespace AppStart
             this.labTitle.AutoSize = true;
             this.labTitle.Location = new System.Drawing.Point(20, 27);
             this.labTitle.Name = "labTitle";
-            this.labTitle.Size = new System.Drawing.Size(0x35, 12);
+            this.labTitle.Size = new System.Drawing.Size(53, 12);
             this.labTitle.TabIndex = 1;
             this.labTitle.Text = "下载进度";
-            this.btnCancel.Location = new System.Drawing.Point(0x240, 0x52);
+            this.btnCancel.Location = new System.Drawing.Point(576, 82);
             this.btnCancel.Name = "btnCancel";
-            this.btnCancel.Size = new System.Drawing.Size(0x4b, 0x17);
+            this.btnCancel.Size = new System.Drawing.Size(75, 23);
             this.btnCancel.TabIndex = 2;
             this.btnCancel.Text = "取消";
             this.btnCancel.UseVisualStyleBackColor = true;
             this.btnCancel.Click += new System.EventHandler(this.btnCancel_Click);
             this.linkLabel1.AutoSize = true;
-            this.linkLabel1.Location = new System.Drawing.Point(20, 0x57);
+            this.linkLabel1.Location = new System.Drawing.Point(20, 87);
             this.linkLabel1.Name = "linkLabel1";
-            this.linkLabel1.Size = new System.Drawing.Size(0xb9, 12);
+            this.linkLabel1.Size = new System.Drawing.Size(185, 12);
             this.linkLabel1.TabIndex = 3;
             this.linkLabel1.TabStop = true;
             this.linkLabel1.Text = "下载缓慢？到这里来下载完整版！";
             this.linkLabel1.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel1_LinkClicked);
             base.AutoScaleDimensions = new System.Drawing.SizeF(6f, 12f);
             base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            base.ClientSize = new System.Drawing.Size(0x2b7, 0x77);
+            base.ClientSize = new System.Drawing.Size(695, 119);
             base.ControlBox = false;
             base.Controls.Add(this.linkLabel1);
             base.Controls.Add(this.btnCancel);
