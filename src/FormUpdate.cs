@@ -188,7 +188,7 @@ namespace AppStart
                     this.pBar.Value = 0;
                 }));
                 buffer = new byte[1048576];
-                nReadSize = stream.Read(buffer, 0, 1048576);
+                nReadSize = stream.Read(buffer, 0, buffer.Length);
                 while (nReadSize > 0)
                 {
                     fileStream.Write(buffer, 0, nReadSize);
@@ -202,7 +202,7 @@ namespace AppStart
                         {
                         }
                     }));
-                    nReadSize = stream.Read(buffer, 0, 1048576);
+                    nReadSize = stream.Read(buffer, 0, buffer.Length);
                     stream.Flush();
                 }
                 base.Invoke(new System.Windows.Forms.MethodInvoker(() =>
