@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Xml;
 using System.IO;
-using System.Net;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,7 +33,6 @@ namespace AppStart
                         docLocal.Load(path);
                     }
                     XmlDocument docServer = new XmlDocument();
-                    WebClient webClient = new WebClient();
                     path = upPath + "update.xml";
                     docServer.Load(path);
                     DateTime localDate = System.Convert.ToDateTime(docLocal.DocumentElement["PublishDate"].InnerText);
@@ -77,7 +75,7 @@ namespace AppStart
 
         public static void RunApp()
         {
-            Process.Start(Application.StartupPath + @"\\ydzs.exe");
+            Process.Start(Application.StartupPath + @"\ydzs.exe");
             Application.DoEvents();
             Application.ExitThread();
         }
